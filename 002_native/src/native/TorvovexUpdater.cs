@@ -17,7 +17,7 @@ class TorvovexUpdater {
  static string Home = AppDomain.CurrentDomain.BaseDirectory;
  static string Target = Path.Combine(Home, "extension");
  static string PublicKey = "<RSAKeyValue><Modulus>psIO3uciWzt5gEJH8jEDHiN8Jj9aUvoiLn79PJ8Dvb9OFCfYUQlTvno/ljb1It0YHSlwpB+m/0m11Ul31UPNR8dPG9+vTBxHJPZiRtCXwp12XRnRmyyC1+scxVtrmK6OAYdLZ45j9vNS9ZZx5Vs68qYa1tysT5WHNCl0OVJr9cjfC/buBL/8G44FxCkVD9B3UdqFKJ8qbDsnGdUMttZ8o444MTNJD1Ur9F+utCklXsfnqZjCY0VH1nIJKto02fKL4Sc/VITRiGT955w5rjREsLHPsDGJUKdOc0N8Bpr/BWZgJ10mKPRhREKSmsjklUpZZpSMZjWaw4GE2FAKQ+FUSftjlWuK286hOkRjvZjhTS5XLXgeotLIheKBs4c6t9N6GpP0upqzqejwHZbTBXiv5t1X2xgiLtICAa1LOpjbhMxCFfhNL0h6Pe8qQyVV0PUXzylKKg6bUkFkletTssvi2AZKf5I+ELLSE7ryCGWCWefCDBVN8OqWnPnOoDrL5TnX</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
- static string Origin = "https://extension-updates.example/";
+ static string Origin = System.Configuration.ConfigurationManager.AppSettings["origin"] ?? "https://extension-updates.example/";
  static byte[] Download(string url, int limit) {
   HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
   r.Timeout = 20000;
