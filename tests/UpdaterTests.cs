@@ -21,7 +21,7 @@ public class UpdaterTests : IDisposable {
         Task.Run(Serve);
         File.Copy(Path.Combine(Package.Folder, "Updater.exe"), Path.Combine(home, "Updater.exe"));
         Directory.CreateDirectory(Path.Combine(home, "extension"));
-        File.Copy(Path.Combine(Package.Root, "001_part", "extension", "manifest.json"), Path.Combine(home, "extension", "manifest.json"));
+        File.Copy(Path.Combine(Package.Root, "Setup", "extension", "manifest.json"), Path.Combine(home, "extension", "manifest.json"));
         File.WriteAllText(Path.Combine(home, "Updater.exe.config"), "<configuration><appSettings><add key=\"origin\" value=\"" + origin + "\" /></appSettings></configuration>");
     }
 
